@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Awesomium.Core;
 using Awesomium.Windows.Controls;
-using Microsoft.Windows.Shell;
 
 namespace LanraRia {
     public partial class MainWindow : Window {

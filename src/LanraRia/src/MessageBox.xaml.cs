@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Input;
-using Microsoft.Windows.Shell;
 
 namespace LanraRia
 {
