@@ -413,6 +413,7 @@ namespace LanraRia
                         if (downloadList.Count > 1)
                         {
                             Logger.Log("Skipping download-server because it does not offer resume function..", Logger.DEBUGLEVEL.MED);
+                            continue;
                         }
                         else
                         {
