@@ -410,7 +410,7 @@ namespace LanraRia
                     
                     if(!d.Resumeable && Settings.LocalModSettings.LauncherSettings.DownloadResumeableOnly)
                     {
-                        if (downloadList.Count > 1)
+                        if (downloadList.Count > 0)
                         {
                             Logger.Log("Skipping download-server because it does not offer resume function..", Logger.DEBUGLEVEL.MED);
                             continue;
@@ -625,7 +625,7 @@ namespace LanraRia
         {
             for (int i=0;i<options.Count;i++)
             {
-                if (rowId > layoutDef.Count)
+                if (rowId >= layoutDef.Count)
                     throw new Exception("Custom Settings layout definition overflow!");
                 if (rowItems >= layoutDef[rowId].ItemCount)
                 {
