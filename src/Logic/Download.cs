@@ -71,6 +71,7 @@ namespace LanraRia
 
             // Create the request
             HttpWebRequest request;
+            HttpWebResponse response = null;
             try
             {
                 request = (HttpWebRequest)WebRequest.Create(_uri);
@@ -80,6 +81,9 @@ namespace LanraRia
                     if (writeStream.Length > 0)
                     {
                         writeStream.Seek(0, SeekOrigin.End);
+                        // A complete file has nothing left to resume
+                        if (writeStream.Length == _fileSize)
+                            return RESULT_CODE.RESULT_OK;
                         request.AddRange(writeStream.Position);
                     }
                 }
@@ -92,7 +96,7 @@ namespace LanraRia
                 request.Timeout = 5000;
 
                 // Start downloading the file
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
 
                 // Read the stream from the downloaded file
                 Stream stream = response.GetResponseStream();
@@ -172,8 +176,14 @@ namespace LanraRia
                 Logger.Log("Error downloading from '" + _uri +
                                "' - Message: " + ex.Message, Logger.DEBUGLEVEL.MED);
             }
+            finally
+            {
+                // Also release the file and the connection when the download fails
+                if (response != null)
+                    response.Close();
+                writeStream.Close();
+            }
 
-            writeStream.Close();
             return RESULT_CODE.RESULT_UNKNOWN_ERROR;
         }
     }
