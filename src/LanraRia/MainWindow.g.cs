@@ -162,7 +162,9 @@ namespace LanraRia {
             if (e.IsMainFrame) {
                 BrowserLoading();
             }
-            UpdateBrowserButtons(HomeBrowser);
+            if (HomeTab.IsSelected) {
+                UpdateBrowserButtons(HomeBrowser);
+            }
         }
 
         private void HomeBrowser_LoadingFrameComplete(object sender, FrameEventArgs e) {
@@ -175,7 +177,9 @@ namespace LanraRia {
             if (e.IsMainFrame) {
                 BrowserLoading();
             }
-            UpdateBrowserButtons(GameServerBrowser);
+            if (GameserverTab.IsSelected) {
+                UpdateBrowserButtons(GameServerBrowser);
+            }
         }
 
         private void GameBrowser_LoadingFrameComplete(object sender, FrameEventArgs e) {

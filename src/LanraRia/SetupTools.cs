@@ -329,7 +329,16 @@ namespace LanraRia
             string data = "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa";
             byte[] buffer = System.Text.Encoding.ASCII.GetBytes(data);
             int timeout = 1000;
-            System.Net.NetworkInformation.PingReply reply = pingSender.Send(hostname, timeout, buffer, options);
+            System.Net.NetworkInformation.PingReply reply;
+            try
+            {
+                reply = pingSender.Send(hostname, timeout, buffer, options);
+            }
+            catch (System.Net.NetworkInformation.PingException)
+            {
+                // A host name that can not be resolved is unreachable too
+                return Int32.MaxValue;
+            }
             if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
                 return (int)reply.RoundtripTime;
             else
@@ -484,7 +493,7 @@ namespace LanraRia
             int diff = Settings.LocalModSettings.ServermodBuildNo - Settings.LocalModSettings.InstalledServermodBuild;
             for (int i = Settings.LocalModSettings.InstalledServermodBuild + 1; i <= Settings.LocalModSettings.ServermodBuildNo; i++)
             {
-                float progress = 1 - (Settings.LocalModSettings.ServermodBuildNo - Settings.LocalModSettings.InstalledServermodBuild) / diff;
+                float progress = 1 - (float)(Settings.LocalModSettings.ServermodBuildNo - Settings.LocalModSettings.InstalledServermodBuild) / diff;
                 MainLogic.SetSetupProgress(progress);
 
                 if (!ExtractServerMod(i))
@@ -504,7 +513,7 @@ namespace LanraRia
             int diff = Settings.RemoteServermodSettings.RemoteServermodBuildNo - Settings.LocalModSettings.ServermodBuildNo;
             for (int i = Settings.LocalModSettings.ServermodBuildNo + 1; i <= Settings.RemoteServermodSettings.RemoteServermodBuildNo; i++)
             {
-                float progress = 1 - (Settings.RemoteServermodSettings.RemoteServermodBuildNo - Settings.LocalModSettings.ServermodBuildNo) / diff;
+                float progress = 1 - (float)(Settings.RemoteServermodSettings.RemoteServermodBuildNo - Settings.LocalModSettings.ServermodBuildNo) / diff;
                 MainLogic.SetSetupProgress(progress);
 
                 string targetFile = GetServerModFileName(Settings.LocalModSettings.ModBuildNo, Settings.LocalModSettings.GameserverID, i);
@@ -602,7 +611,7 @@ namespace LanraRia
         static public bool DownloadServermodData()
         {
             File.Delete(@".\server_data.xml.download");            
-            string url = GetGameserverData().AutoupdateUrl;
+            string url = GetGameserverData()?.AutoupdateUrl;
 
             if (url == null)
                 return false;
@@ -709,11 +718,11 @@ namespace LanraRia
                             {
                                 ComboBoxItem cbitem = new ComboBoxItem();
                                 cbitem.Content = options[i].SelectionItems[j].DisplayValue;
+                                tmp2.Items.Add(cbitem);
                                 if (temp.ToString() == options[i].SelectionItems[j].Value)
                                 {
                                     tmp2.SelectedIndex = j;
                                 }
-                                tmp2.Items.Add(cbitem);
                             }
                             resultElement = tmp2;
                         }
@@ -737,7 +746,7 @@ namespace LanraRia
                 // Create bindings with parent elements
 
                 // Parent checkbox?
-                if (parentCheckbox != null)
+                if (parentCheckbox != null && resultElement != null)
                 {
                     System.Windows.Data.Binding parentBinding = new System.Windows.Data.Binding();
                     parentBinding.Source = parentCheckbox;

@@ -98,6 +98,12 @@ namespace LanraRia.Tests
             Assert.True(saved.LauncherSettings.DownloadResumeableOnly);
             Assert.Equal(0.25, saved.LauncherSettings.Transparency);
             Assert.Equal("ingame", saved.GameSettings.Resolution);
+
+            // The local gameserver 7 is not in the remote list, so there is no server data to download
+            File.WriteAllText(".\\mod_data.xml",
+                "<mod_data><gameservers><server id=\"1\"><name>Main</name></server></gameservers></mod_data>");
+            Assert.True(Settings.LoadRemoteModData());
+            Assert.False(SetupTools.DownloadServermodData());
         }
 
         [Fact]
