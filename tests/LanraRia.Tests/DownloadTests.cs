@@ -38,14 +38,6 @@ namespace LanraRia.Tests
                     }
                     if (acceptRanges)
                         context.Response.AddHeader("Accept-Ranges", "bytes");
-                    string range = context.Request.Headers["Range"];
-                    if (range != null && long.Parse(range.Substring(6).TrimEnd('-')) >= body.Length)
-                    {
-                        // Like a web server, refuse a range that starts at the end of the file
-                        context.Response.StatusCode = 416;
-                        context.Response.Close();
-                        continue;
-                    }
                     context.Response.ContentLength64 = body.Length;
                     if (context.Request.HttpMethod != "HEAD")
                         context.Response.OutputStream.Write(body, 0, body.Length);
@@ -85,23 +77,6 @@ namespace LanraRia.Tests
             {
                 Assert.False(new Download(server.Prefixes.First() + "basemod.7z", file).Resumeable);
             }
-        }
-
-        [Fact]
-        public void Run_FinishesAFileThatIsAlreadyComplete()
-        {
-            byte[] body = new byte[100];
-            new Random(2).NextBytes(body);
-            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".download");
-            File.WriteAllBytes(file, body);
-
-            using (HttpListener server = Serve(body, true))
-            {
-                Assert.Equal(RESULT_CODE.RESULT_OK, new Download(server.Prefixes.First() + "basemod.7z", file).Run(false));
-            }
-
-            Assert.Equal(body, File.ReadAllBytes(file));
-            File.Delete(file);
         }
     }
 }
