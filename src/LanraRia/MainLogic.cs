@@ -55,12 +55,12 @@ namespace LanraRia
             {
                 mainWindow = window;
                 mainWindow.LogWindow.Document.Blocks.Clear();
-                mainWindow.VersionText.Text = "Launcher Build " + 108;
+                mainWindow.VersionText.Text = "Launcher Build " + Constants.LAUNCHER_BUILD_NO;
                 
                 SetTaskUI(null);
                 Logger.Init();
                 Logger.Log("##############################", Logger.DEBUGLEVEL.ALWAYS_LOG);
-                Logger.Log("Launcher (Build " + 108 + ") loading...", Logger.DEBUGLEVEL.ALWAYS_LOG);          
+                Logger.Log("Launcher (Build " + Constants.LAUNCHER_BUILD_NO + ") loading...", Logger.DEBUGLEVEL.ALWAYS_LOG);          
                 Settings.LoadLocalData();
                 Settings.LoadRemoteModData();
                 Settings.LoadRemoteServermodData();

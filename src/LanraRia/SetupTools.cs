@@ -45,7 +45,7 @@ namespace LanraRia
             if (!Settings.LoadRemoteModData())
                 return MainLogic.MOD_STATE.UNKNOWN_NO_INTERNET;
 
-            if(Settings.RemoteModSettings.RemoteLauncherBuildNo > 108)
+            if(Settings.RemoteModSettings.RemoteLauncherBuildNo > Constants.LAUNCHER_BUILD_NO)
                 return MainLogic.MOD_STATE.LAUNCHER_OUTDATED;
 
             if (Settings.RemoteModSettings.RemoteModBuildNo > Settings.LocalModSettings.ModBuildNo)
