@@ -90,7 +90,7 @@ namespace LanraRia
             }
         }
 
-        private static void RefreshModBuilGUI()
+        private static void RefreshModBuildGUI()
         {
             int ver = Settings.LocalModSettings.InstalledModBuild + Settings.LocalModSettings.InstalledServermodBuild;
             mainWindow.ModBuildLabel.Content = ver < 0 ? "---" : Settings.LocalModSettings.InstalledModBuild + "." + Settings.LocalModSettings.InstalledServermodBuild;
@@ -103,7 +103,7 @@ namespace LanraRia
         private static void RefreshGUI()
         {
             //Label0 zone
-            RefreshModBuilGUI();
+            RefreshModBuildGUI();
             
             //Label1 zone
             SetupTools.LoadCustomModSettings();

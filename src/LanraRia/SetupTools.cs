@@ -236,10 +236,10 @@ namespace LanraRia
             _extractFinished = false;
             
             SevenZipBase.SetLibraryPath(@".\7z.dll");
-            SevenZipExtractor tmp = new SevenZipExtractor(srcArchive);            
-            tmp.Extracting += new EventHandler<ProgressEventArgs>(ExtractionProgress);
-            tmp.ExtractionFinished += new EventHandler<EventArgs>(ExtractionFinished);            
-            tmp.BeginExtractArchive(dstDirectory);
+            SevenZipExtractor extractor = new SevenZipExtractor(srcArchive);            
+            extractor.Extracting += new EventHandler<ProgressEventArgs>(ExtractionProgress);
+            extractor.ExtractionFinished += new EventHandler<EventArgs>(ExtractionFinished);            
+            extractor.BeginExtractArchive(dstDirectory);
             while (_extractFinished == false)
                 System.Threading.Thread.Sleep(500);
         }
@@ -374,10 +374,10 @@ namespace LanraRia
                 // Create pings
                 for (int i = 0; i < Settings.RemoteModSettings.BasemodDlLocations.Count; i++)
                 {
-                    Uri result = new Uri(Settings.RemoteModSettings.BasemodDlLocations[i].Url);
-                    int ping = PingDownloadServer(result.Host);
-                    Logger.Log("Host: " + result.Host + " Ping: " + ping, Logger.DEBUGLEVEL.MAX);
-                    hostPings.Add(i, PingDownloadServer(result.Host));
+                    Uri uri = new Uri(Settings.RemoteModSettings.BasemodDlLocations[i].Url);
+                    int ping = PingDownloadServer(uri.Host);
+                    Logger.Log("Host: " + uri.Host + " Ping: " + ping, Logger.DEBUGLEVEL.MAX);
+                    hostPings.Add(i, PingDownloadServer(uri.Host));
                 }
 
                 // Add to queue
@@ -645,8 +645,8 @@ namespace LanraRia
                     rowId++;
                 }
                 rowItems++;
-                StringBuilder temp = new StringBuilder(255);
-                GetPrivateProfileString(options[i].IniSection, options[i].IniKey, options[i].DefaultValue, temp, 255, options[i].IniFile);
+                StringBuilder iniValue = new StringBuilder(255);
+                GetPrivateProfileString(options[i].IniSection, options[i].IniKey, options[i].DefaultValue, iniValue, 255, options[i].IniFile);
 
                 FrameworkElement resultElement = null;
                 bool haveChildOptions = false;
@@ -654,77 +654,77 @@ namespace LanraRia
                 switch (options[i].Type)
                 {
                     case "checkbox":
-                        CheckBox tmp = new CheckBox();
-                        tmp.Content = options[i].Name;
-                        if (temp.ToString() == options[i].OnValue)
+                        CheckBox checkBox = new CheckBox();
+                        checkBox.Content = options[i].Name;
+                        if (iniValue.ToString() == options[i].OnValue)
                         {
-                            tmp.IsChecked = true;
+                            checkBox.IsChecked = true;
                         }
                         else
                         {
-                            tmp.IsChecked = false;
+                            checkBox.IsChecked = false;
                         }
 
                         if (options[i].ChildOptions.Count > 0)
                             haveChildOptions = true;
-                        resultElement = tmp;
+                        resultElement = checkBox;
                         break;
                     case "text":
                         {
-                            TextBox tmp2 = new TextBox();
+                            TextBox textBox = new TextBox();
                             Label l = new Label();
                             l.Content = options[i].Name + ": ";
                             l.VerticalAlignment = System.Windows.VerticalAlignment.Center;
                             currentStackPanel.Children.Add(l);
 
-                            tmp2.MaxLength = options[i].MaxLength;
-                            tmp2.Text = temp.ToString();
-                            resultElement = tmp2;
+                            textBox.MaxLength = options[i].MaxLength;
+                            textBox.Text = iniValue.ToString();
+                            resultElement = textBox;
                         }
                         break;
                     case "slider":
                     {
-                        Slider tmp2 = new Slider();
+                        Slider slider = new Slider();
                         Label l = new Label();
                         l.Content = options[i].Name + ": ";
                         l.VerticalAlignment = System.Windows.VerticalAlignment.Center;
                         currentStackPanel.Children.Add(l);
 
-                        tmp2.TickFrequency = options[i].Increment;
-                        tmp2.Minimum = options[i].Min;
-                        tmp2.Maximum = options[i].Max;
-                        tmp2.IsSnapToTickEnabled = true;
-                        tmp2.TickPlacement = System.Windows.Controls.Primitives.TickPlacement.BottomRight;
-                        tmp2.AutoToolTipPlacement = System.Windows.Controls.Primitives.AutoToolTipPlacement.TopLeft;
-                        tmp2.AutoToolTipPrecision = options[i].Decimals;
+                        slider.TickFrequency = options[i].Increment;
+                        slider.Minimum = options[i].Min;
+                        slider.Maximum = options[i].Max;
+                        slider.IsSnapToTickEnabled = true;
+                        slider.TickPlacement = System.Windows.Controls.Primitives.TickPlacement.BottomRight;
+                        slider.AutoToolTipPlacement = System.Windows.Controls.Primitives.AutoToolTipPlacement.TopLeft;
+                        slider.AutoToolTipPrecision = options[i].Decimals;
                         try
                         {
-                            tmp2.Value = double.Parse(temp.ToString(), System.Globalization.CultureInfo.InvariantCulture);                            
+                            slider.Value = double.Parse(iniValue.ToString(), System.Globalization.CultureInfo.InvariantCulture);                            
                         }
                         catch (Exception)
                         { }
-                        resultElement = tmp2;
+                        resultElement = slider;
                     }
                         break;
                     case "selection":
                         {
-                            ComboBox tmp2 = new ComboBox();
+                            ComboBox comboBox = new ComboBox();
                             Label l = new Label();
                             l.Content = options[i].Name + ": ";
                             l.VerticalAlignment = System.Windows.VerticalAlignment.Center;
                             currentStackPanel.Children.Add(l);
-                            tmp2.IsEditable = options[i].Editable;
+                            comboBox.IsEditable = options[i].Editable;
                             for (int j = 0; j < options[i].SelectionItems.Count(); j++)
                             {
                                 ComboBoxItem cbitem = new ComboBoxItem();
                                 cbitem.Content = options[i].SelectionItems[j].DisplayValue;
-                                tmp2.Items.Add(cbitem);
-                                if (temp.ToString() == options[i].SelectionItems[j].Value)
+                                comboBox.Items.Add(cbitem);
+                                if (iniValue.ToString() == options[i].SelectionItems[j].Value)
                                 {
-                                    tmp2.SelectedIndex = j;
+                                    comboBox.SelectedIndex = j;
                                 }
                             }
-                            resultElement = tmp2;
+                            resultElement = comboBox;
                         }
                         break;
                 }
