@@ -15,8 +15,7 @@ namespace LanraRia.Data
                 var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
                 using (var xmlReader = XmlReader.Create(reader, settings))
                 {
-                    var o = serializer.Deserialize(xmlReader);
-                    return o;
+                    return serializer.Deserialize(xmlReader);
                 }
             }
         }

@@ -474,13 +474,13 @@ namespace LanraRia
         {
             if (progress == -1)
                 return;
-            mainWindow.Dispatcher.Invoke(DispatcherPriority.Normal, (Action)(() => { mainWindow.TaskbarItemInfo.ProgressValue = (double)progress;
+            mainWindow.Dispatcher.Invoke(DispatcherPriority.Normal, (Action)(() => { mainWindow.TaskbarItemInfo.ProgressValue = progress;
                                                               Border Border = mainWindow.PlayButton.Template.FindName("Border", mainWindow.PlayButton) as Border;
                                                               if (Border.Background is LinearGradientBrush)
                                                               {
                                                                   LinearGradientBrush myLinearGradientBrush = Border.Background as LinearGradientBrush;
-                                                                  myLinearGradientBrush.GradientStops[1].Offset = (double)progress; 
-                                                                  myLinearGradientBrush.GradientStops[2].Offset = (double)progress;
+                                                                  myLinearGradientBrush.GradientStops[1].Offset = progress; 
+                                                                  myLinearGradientBrush.GradientStops[2].Offset = progress;
                                                               }
                                                               mainWindow.PlayButtonProgress.Text = "(" + Math.Floor(progress * 100) + "%)"; 
                                                         }));
@@ -490,7 +490,7 @@ namespace LanraRia
         {
             if (progress == -1)
                 return;
-            mainWindow.TaskProgressBar.Dispatcher.Invoke(DispatcherPriority.Normal, (Action)(() => { mainWindow.TaskProgressBar.Value = (double)progress; }));
+            mainWindow.TaskProgressBar.Dispatcher.Invoke(DispatcherPriority.Normal, (Action)(() => { mainWindow.TaskProgressBar.Value = progress; }));
         }
         #endregion
 

@@ -101,7 +101,7 @@ namespace LanraRia
             MainLogic.mainWindow.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Action(
                 () => {
                     mb = new MessageBox(message, title, buttons, defaultResult);
-                    (mb as Window).ShowDialog(); }
+                    mb.ShowDialog(); }
                 ));
 
             return mb.Result;

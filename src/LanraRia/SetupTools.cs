@@ -228,7 +228,7 @@ namespace LanraRia
 
         static void ExtractionProgress(object sender, ProgressEventArgs e)
         {
-            MainLogic.SetTaskProgress((float)e.PercentDone / 100.0f);            
+            MainLogic.SetTaskProgress(e.PercentDone / 100.0f);            
         }
 
         static void Extract(string srcArchive, string dstDirectory)
